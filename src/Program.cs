@@ -142,7 +142,7 @@ namespace PrintScan.Client
             GC.KeepAlive(mutex);
         }
         
-        private static void ConfigureServices(IHostBuilder builder)
+        internal static void ConfigureServices(IHostBuilder builder)
         {
             builder.ConfigureServices((context, services) =>
             {

@@ -12,6 +12,11 @@ public interface IActivateNotifier
     /// 请求激活窗口（设置回调后，当收到 activate 请求时调用该回调）
     /// </summary>
     void SetActivateCallback(Action callback);
+
+    /// <summary>
+    /// 收到 activate 请求时调用
+    /// </summary>
+    void RequestActivate();
 }
 
 /// <summary>
