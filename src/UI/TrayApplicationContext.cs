@@ -84,6 +84,13 @@ namespace PrintScan.Client.UI
             // balloon failure must not break it.
             try
             {
+                // HTTP 线程上调用时，经菜单切回 UI 线程显示气泡
+                var menu = _notifyIcon.ContextMenuStrip;
+                if (menu != null && menu.InvokeRequired)
+                {
+                    menu.BeginInvoke((Action)ShowActivateNotification);
+                    return;
+                }
                 _notifyIcon.ShowBalloonTip(3000, "砚知智能打印扫描客户端", "已唤起（由浏览器链接打开）", ToolTipIcon.Info);
             }
             catch { }
