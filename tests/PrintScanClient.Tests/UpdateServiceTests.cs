@@ -39,5 +39,6 @@ public class UpdateServiceTests
         Assert.Equal((installer!, "9.1.0"), pending!.Value);
         File.WriteAllText(Path.Combine(UpdatesDir, "downloaded-version.txt"), AppVersion.Current);
         Assert.Null(await updates.GetDownloadedInstallerPathIfNewerAsync());
+        Directory.Delete(UpdatesDir, true);
     }
 }
