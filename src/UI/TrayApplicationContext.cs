@@ -101,6 +101,13 @@ namespace PrintScan.Client.UI
         /// </summary>
         public void ShowNotification(string title, string message, ToolTipIcon icon = ToolTipIcon.Info)
         {
+            // 后台线程（如自动检查更新）调用时，经菜单切回 UI 线程显示气泡
+            var menu = _notifyIcon.ContextMenuStrip;
+            if (menu != null && menu.InvokeRequired)
+            {
+                menu.BeginInvoke((Action)(() => ShowNotification(title, message, icon)));
+                return;
+            }
             _notifyIcon.ShowBalloonTip(5000, title, message, icon);
         }
 
@@ -305,12 +312,12 @@ namespace PrintScan.Client.UI
             var menu = _notifyIcon.ContextMenuStrip;
             if (menu != null && menu.InvokeRequired)
             {
-                menu.BeginInvoke((Action)(() =>
-                {
-                    Application.Exit();
-                }));
+                menu.BeginInvoke((Action)RequestApplicationExit);
                 return;
             }
+            // 与 ExitAsync 相同：先隐藏并释放托盘图标，不留残留图标
+            _notifyIcon.Visible = false;
+            _notifyIcon.Dispose();
             Application.Exit();
         }
 
