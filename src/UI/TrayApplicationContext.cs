@@ -84,13 +84,9 @@ namespace PrintScan.Client.UI
             // balloon failure must not break it.
             try
             {
-                // HTTP 线程上调用时，经菜单切回 UI 线程显示气泡
-                var menu = _notifyIcon.ContextMenuStrip;
-                if (menu != null && menu.InvokeRequired)
-                {
-                    menu.BeginInvoke((Action)ShowActivateNotification);
+                // HTTP 线程上调用时，切回 UI 线程显示气泡
+                if (BeginInvokeIfRequired(ShowActivateNotification))
                     return;
-                }
                 _notifyIcon.ShowBalloonTip(3000, "砚知智能打印扫描客户端", "已唤起（由浏览器链接打开）", ToolTipIcon.Info);
             }
             catch { }
@@ -101,13 +97,9 @@ namespace PrintScan.Client.UI
         /// </summary>
         public void ShowNotification(string title, string message, ToolTipIcon icon = ToolTipIcon.Info)
         {
-            // 后台线程（如自动检查更新）调用时，经菜单切回 UI 线程显示气泡
-            var menu = _notifyIcon.ContextMenuStrip;
-            if (menu != null && menu.InvokeRequired)
-            {
-                menu.BeginInvoke((Action)(() => ShowNotification(title, message, icon)));
+            // 后台线程（如自动检查更新）调用时，切回 UI 线程显示气泡
+            if (BeginInvokeIfRequired(() => ShowNotification(title, message, icon)))
                 return;
-            }
             _notifyIcon.ShowBalloonTip(5000, title, message, icon);
         }
 
@@ -309,16 +301,24 @@ namespace PrintScan.Client.UI
         {
             // Uses BeginInvoke so the pool thread does not wait; Application.Exit must run on the
             // UI thread to end its message loop.
-            var menu = _notifyIcon.ContextMenuStrip;
-            if (menu != null && menu.InvokeRequired)
-            {
-                menu.BeginInvoke((Action)RequestApplicationExit);
+            if (BeginInvokeIfRequired(RequestApplicationExit))
                 return;
-            }
             // 与 ExitAsync 相同：先隐藏并释放托盘图标，不留残留图标
             _notifyIcon.Visible = false;
             _notifyIcon.Dispose();
             Application.Exit();
+        }
+
+        /// <summary>
+        /// 不在 UI 线程时经菜单切回 UI 线程异步执行 action 并返回 true；已在 UI 线程时返回 false
+        /// </summary>
+        private bool BeginInvokeIfRequired(Action action)
+        {
+            var menu = _notifyIcon.ContextMenuStrip;
+            if (menu == null || !menu.InvokeRequired)
+                return false;
+            menu.BeginInvoke(action);
+            return true;
         }
 
         /// <summary>
