@@ -425,7 +425,7 @@ public class HttpServer : IDisposable
         
         // 私有网络访问预检：Chrome会发送 Access-Control-Request-Private-Network: true，必须返回 Allow-Private-Network: true
         if (string.Equals(request.Headers["Access-Control-Request-Private-Network"], "true", StringComparison.OrdinalIgnoreCase))
-            response.Headers.Add("Access-Control-Allow-Private-Network", "true");
+            response.Headers.Set("Access-Control-Allow-Private-Network", "true");
         
         // 设置状态码
         response.StatusCode = 200;

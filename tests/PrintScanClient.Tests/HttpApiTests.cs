@@ -41,7 +41,7 @@ public class HttpApiTests
 
         var allowed = await PreflightAsync(client, "http://localhost:3000");
         Assert.Equal("http://localhost:3000", allowed.Headers.GetValues("Access-Control-Allow-Origin").Single());
-        Assert.Contains("true", allowed.Headers.GetValues("Access-Control-Allow-Private-Network").First());
+        Assert.Equal("true", allowed.Headers.GetValues("Access-Control-Allow-Private-Network").Single());
         var subdomain = await PreflightAsync(client, "https://school.portal.example");
         Assert.Equal("https://school.portal.example", subdomain.Headers.GetValues("Access-Control-Allow-Origin").Single());
         var foreign = await PreflightAsync(client, "http://elsewhere.example");
