@@ -56,7 +56,7 @@ namespace PrintScan.Client.Services
 
                 // Status is checked before any file is written, so an error response leaves no
                 // file behind.
-                var response = await _httpClient.GetAsync(url, cancellationToken);
+                using var response = await _httpClient.GetAsync(url, cancellationToken);
 
                 if (!response.IsSuccessStatusCode)
                 {

@@ -10,7 +10,8 @@ public class TaskQueue
 {
     private readonly ConcurrentQueue<QueueTask> _queue = new();
     private readonly SemaphoreSlim _signal = new(0);
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
+    private int _workerCount;
     private readonly ILogger<TaskQueue>? _logger;
     
     public TaskQueue(ILogger<TaskQueue>? logger = null)
@@ -50,6 +51,10 @@ public class TaskQueue
         // IsRunning has no lock, so Start called at once from two threads could launch two sets of
         // workers.
         IsRunning = true;
+        // 停止后再次启动时换用新的取消源，否则新的处理线程会立即退出
+        if (_cts.IsCancellationRequested)
+            _cts = new CancellationTokenSource();
+        _workerCount = maxConcurrentTasks;
         
         // 启动多个并发处理任务
         for (int i = 0; i < maxConcurrentTasks; i++)
@@ -72,8 +77,9 @@ public class TaskQueue
         IsRunning = false;
         _cts.Cancel();
         
-        // 释放足够多的信号量，让所有等待的线程退出
-        _signal.Release(int.MaxValue);
+        // 每个处理线程释放一次信号量，让所有等待的线程退出（不能超过信号量上限）
+        if (_workerCount > 0)
+            _signal.Release(_workerCount);
         
         _logger?.LogInformation("任务队列正在停止...");
     }
@@ -134,7 +140,15 @@ public class TaskQueue
                 if (retryCount >= 3)
                 {
                     _logger?.LogError("任务最终失败: {TaskId}", task.Id);
-                    await task.OnFailedAsync(ex);
+                    try
+                    {
+                        await task.OnFailedAsync(ex);
+                    }
+                    catch (Exception callbackEx)
+                    {
+                        // 失败回调出错不能结束处理线程
+                        _logger?.LogError(callbackEx, "任务失败回调出错: {TaskId}", task.Id);
+                    }
                 }
                 else
                 {

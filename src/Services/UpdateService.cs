@@ -36,6 +36,11 @@ public class UpdateService : IUpdateService
         return Path.Combine(GetUpdatesDir(), "PrintScanClient-Setup-" + safe + ".exe");
     }
 
+    /// <summary>安装包只从 https 地址下载（本机回环地址除外），明文下载的安装包可能在传输中被篡改</summary>
+    private static bool IsSecureDownloadUrl(string downloadUrl) =>
+        Uri.TryCreate(downloadUrl.Trim(), UriKind.Absolute, out var uri)
+        && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback));
+
     public UpdateService(
         ILogger<UpdateService> logger,
         IHttpClientFactory httpClientFactory,
@@ -127,6 +132,11 @@ public class UpdateService : IUpdateService
             _logger.LogWarning("下载地址为空");
             return null;
         }
+        if (!IsSecureDownloadUrl(downloadUrl))
+        {
+            _logger.LogWarning("下载地址不是 https，已拒绝：{Url}", downloadUrl);
+            return null;
+        }
 
         var updatesDir = Path.Combine(Path.GetTempPath(), UpdatesSubdir, UpdatesFolder);
         if (!Directory.Exists(updatesDir))
@@ -213,8 +223,15 @@ public class UpdateService : IUpdateService
     {
         if (string.IsNullOrWhiteSpace(downloadUrl) || string.IsNullOrWhiteSpace(version))
             return null;
+        if (!IsSecureDownloadUrl(downloadUrl))
+        {
+            _logger.LogWarning("下载地址不是 https，已拒绝：{Url}", downloadUrl);
+            return null;
+        }
         var updatesDir = GetUpdatesDir();
         var localPath = GetVersionedInstallerPath(version);
+        // 先写到临时文件，完整写完后再改名，中断时不会留下被当作已缓存的半截安装包
+        var partialPath = localPath + ".part";
         var versionFile = Path.Combine(updatesDir, DownloadedVersionFileName);
         Exception? lastException = null;
         for (var attempt = 1; attempt <= MaxDownloadAttempts; attempt++)
@@ -228,13 +245,15 @@ public class UpdateService : IUpdateService
                 response.EnsureSuccessStatusCode();
                 using (var stream = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
                 {
-                    using (var fileStream = File.Create(localPath))
+                    using (var fileStream = File.Create(partialPath))
                     {
                         await stream.CopyToAsync(fileStream).ConfigureAwait(false);
                     }
                 }
-                if (!File.Exists(localPath) || new FileInfo(localPath).Length == 0)
+                if (!File.Exists(partialPath) || new FileInfo(partialPath).Length == 0)
                     throw new InvalidOperationException("下载文件为空或未写入成功");
+                File.Delete(localPath);
+                File.Move(partialPath, localPath);
                 File.WriteAllText(versionFile, version);
                 _logger.LogInformation("安装包已下载并缓存：{Path}", localPath);
                 return localPath;
@@ -243,9 +262,9 @@ public class UpdateService : IUpdateService
             {
                 lastException = ex;
                 _logger.LogWarning(ex, "下载安装包失败，尝试 {Attempt}/{Max}", attempt, MaxDownloadAttempts);
-                if (File.Exists(localPath))
+                if (File.Exists(partialPath))
                 {
-                    try { File.Delete(localPath); } catch { }
+                    try { File.Delete(partialPath); } catch { }
                 }
                 if (attempt < MaxDownloadAttempts)
                     await Task.Delay(1000, cancellationToken).ConfigureAwait(false);

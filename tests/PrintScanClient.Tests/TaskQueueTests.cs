@@ -58,4 +58,24 @@ public class TaskQueueTests
         Assert.Equal(1, onFailedCalls);
         Assert.Equal("第 3 次失败", failures.Task.Result.Message);
     }
+
+    [Fact]
+    public async Task StopWithATaskStillQueuedThenStartAgainRunsIt()
+    {
+        var queue = new TaskQueue();
+        var blocker = new TaskCompletionSource<bool>();
+        var started = new TaskCompletionSource<bool>();
+        var queuedRan = new TaskCompletionSource<bool>();
+        queue.Start(1);
+        queue.Enqueue(new QueueTask { ExecuteAsync = _ => { started.SetResult(true); return blocker.Task; } });
+        await started.Task;
+        queue.Enqueue(new QueueTask { ExecuteAsync = _ => { queuedRan.SetResult(true); return Task.CompletedTask; } });
+
+        queue.Stop();
+        blocker.SetResult(true);
+        queue.Start(1);
+
+        Assert.Same(queuedRan.Task, await Task.WhenAny(queuedRan.Task, Task.Delay(10000)));
+        queue.Stop();
+    }
 }
