@@ -9,7 +9,7 @@ namespace NAPS2.Images
     /// <summary>
     /// 扫描得到的一页图像
     /// </summary>
-    public class ProcessedImage
+    public class ProcessedImage : IDisposable
     {
         private readonly Bitmap _bitmap;
 
@@ -31,6 +31,8 @@ namespace NAPS2.Images
         /// 渲染为一张独立的内存图像（调用方负责释放）
         /// </summary>
         public Gdi.GdiImage Render() => new Gdi.GdiImage((Bitmap)_bitmap.Clone());
+
+        public void Dispose() => _bitmap.Dispose();
     }
 }
 

@@ -75,6 +75,7 @@ public class Naps2ScanDevice : IScanDevice
     /// </summary>
     public async Task<string> ScanToFileAsync(ScanJob job, CancellationToken cancellationToken = default)
     {
+        var scanResults = new List<ProcessedImage>();
         try
         {
             _logger.LogInformation("开始 NAPS2 扫描任务: {JobId}", job.JobId);
@@ -96,7 +97,6 @@ public class Naps2ScanDevice : IScanDevice
 
             // 执行扫描
             _logger.LogInformation("调用 NAPS2 扫描器...");
-            var scanResults = new List<ProcessedImage>();
 
             // Pages arrive one at a time as the scanner produces them. With a feeder, this loop
             // runs once per sheet fed. Cancelling the token ends the enumeration.
@@ -176,6 +176,12 @@ public class Naps2ScanDevice : IScanDevice
             // Every failure is wrapped in one exception type whose message keeps the inner
             // message, with the original exception attached as the inner exception.
             throw new Exception($"NAPS2 扫描失败: {ex.Message}", ex);
+        }
+        finally
+        {
+            // 页面图像占用内存与临时存储，保存后（或失败时）释放
+            foreach (var image in scanResults)
+                image.Dispose();
         }
     }
 
@@ -611,11 +617,15 @@ public class Naps2ScanDevice : IScanDevice
                     {
                         foreach (var device in deviceList)
                         {
+                            // 按设备能力报告是否支持输稿器；能力查询失败时仍按支持报告
+                            var supportsAdf = true;
+                            try { supportsAdf = controller.GetCaps(new ScanOptions { Device = device }).Result?.PaperSourceCaps?.SupportsFeeder ?? true; }
+                            catch (Exception ex) { _logger.LogDebug(ex, "获取扫描仪能力失败: {Name}", device.Name); }
                             scanners.Add(new ScannerInfo
                             {
                                 Name = device.Name,
                                 DriverType = driver.ToString(),
-                                SupportsAdf = true,
+                                SupportsAdf = supportsAdf,
                                 Status = "Online"
                             });
 
