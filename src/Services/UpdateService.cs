@@ -36,11 +36,6 @@ public class UpdateService : IUpdateService
         return Path.Combine(GetUpdatesDir(), "PrintScanClient-Setup-" + safe + ".exe");
     }
 
-    /// <summary>安装包只从 https 地址下载（本机回环地址除外），明文下载的安装包可能在传输中被篡改</summary>
-    private static bool IsSecureDownloadUrl(string downloadUrl) =>
-        Uri.TryCreate(downloadUrl.Trim(), UriKind.Absolute, out var uri)
-        && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback));
-
     public UpdateService(
         ILogger<UpdateService> logger,
         IHttpClientFactory httpClientFactory,
@@ -49,6 +44,16 @@ public class UpdateService : IUpdateService
         _logger = logger;
         _httpClientFactory = httpClientFactory;
         _configuration = configuration;
+    }
+
+    /// <summary>安装包只从 https 地址下载（本机回环地址除外），明文下载的安装包可能在传输中被篡改；其他地址记录后拒绝</summary>
+    private bool IsSecureDownloadUrl(string downloadUrl)
+    {
+        if (Uri.TryCreate(downloadUrl.Trim(), UriKind.Absolute, out var uri)
+            && (uri.Scheme == Uri.UriSchemeHttps || (uri.Scheme == Uri.UriSchemeHttp && uri.IsLoopback)))
+            return true;
+        _logger.LogWarning("下载地址不是 https，已拒绝：{Url}", downloadUrl);
+        return false;
     }
 
     private static readonly JsonSerializerOptions UpdateManifestJsonOptions = new()
@@ -133,10 +138,7 @@ public class UpdateService : IUpdateService
             return null;
         }
         if (!IsSecureDownloadUrl(downloadUrl))
-        {
-            _logger.LogWarning("下载地址不是 https，已拒绝：{Url}", downloadUrl);
             return null;
-        }
 
         var updatesDir = Path.Combine(Path.GetTempPath(), UpdatesSubdir, UpdatesFolder);
         if (!Directory.Exists(updatesDir))
@@ -224,10 +226,7 @@ public class UpdateService : IUpdateService
         if (string.IsNullOrWhiteSpace(downloadUrl) || string.IsNullOrWhiteSpace(version))
             return null;
         if (!IsSecureDownloadUrl(downloadUrl))
-        {
-            _logger.LogWarning("下载地址不是 https，已拒绝：{Url}", downloadUrl);
             return null;
-        }
         var updatesDir = GetUpdatesDir();
         var localPath = GetVersionedInstallerPath(version);
         // 先写到临时文件，完整写完后再改名，中断时不会留下被当作已缓存的半截安装包
