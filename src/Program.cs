@@ -118,11 +118,7 @@ namespace PrintScan.Client
             Console.WriteLine("程序正在启动...");
             
             // 7. 启动系统托盘应用
-            var trayAppLogger = host.Services.GetService<ILogger<TrayApplication>>() ?? 
-                                host.Services.GetRequiredService<ILogger<Program>>() as ILogger<TrayApplication>;
-            // If no typed logger resolves, the Program logger is cast to the tray type as a last
-            // resort.
-            var trayApp = new TrayApplication(trayAppLogger ?? (ILogger<TrayApplication>)(object)logger, host);
+            var trayApp = new TrayApplication(host.Services.GetRequiredService<ILogger<TrayApplication>>(), host);
             
             // 8. 监听应用程序停止事件
             var appLifetime = host.Services.GetRequiredService<IHostApplicationLifetime>();

@@ -37,20 +37,11 @@ namespace PrintScan.Client.UI
             // 启动 HTTP Server
             await StartHttpServerAsync(cancellationToken);
 
-            // Falls back to the host logger cast when the service provider lacks the typed logger;
-            // the cast yields null unless _logger is also that type, hence the second fallback.
-            var trayAppLogger = _host.Services.GetService<ILogger<TrayApplicationContext>>() ?? _logger as ILogger<TrayApplicationContext>;
-            _context = new TrayApplicationContext(trayAppLogger ?? (ILogger<TrayApplicationContext>)_logger, _host);
+            _context = new TrayApplicationContext(_host.Services.GetRequiredService<ILogger<TrayApplicationContext>>(), _host);
 
             _context.ShowNotification("砚知智能打印扫描客户端", "服务已启动，监听端口 9527", ToolTipIcon.Info);
 
-            var activateNotifier = _host.Services.GetRequiredService<IActivateNotifier>() as ActivateNotifier;
-            if (activateNotifier != null)
-            {
-                // Only the concrete ActivateNotifier exposes the callback setter; other
-                // implementations silently get no balloon.
-                activateNotifier.SetActivateCallback(() => _context.ShowActivateNotification());
-            }
+            _host.Services.GetRequiredService<IActivateNotifier>().SetActivateCallback(() => _context.ShowActivateNotification());
 
 
             // 有新安装包时再弹一次「是否安装」，只检测一次；安装程序内会先关闭本程序再安装
