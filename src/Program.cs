@@ -74,7 +74,7 @@ namespace PrintScan.Client
             
             // 3. 添加远程日志上报提供者
             var loggerFactory = host.Services.GetRequiredService<ILoggerFactory>();
-            var remoteLogProvider = host.Services.GetRequiredService<PrintScan.Client.Services.RemoteLogLoggerProvider>();
+            var remoteLogProvider = host.Services.GetRequiredService<RemoteLogLoggerProvider>();
             // The remote provider is added after Build because it is itself resolved from the
             // container.
             loggerFactory.AddProvider(remoteLogProvider);
@@ -83,7 +83,7 @@ namespace PrintScan.Client
             var logger = host.Services.GetRequiredService<ILogger<Program>>();
             
             // 4. 检查运行环境依赖
-            var envChecker = host.Services.GetRequiredService<PrintScan.Client.Platforms.Windows.EnvironmentChecker>();
+            var envChecker = host.Services.GetRequiredService<EnvironmentChecker>();
             logger.LogInformation("应用程序正在启动...");
             
             // 5. 执行环境检查并输出报告
@@ -171,12 +171,12 @@ namespace PrintScan.Client
                     var logFilePath = Path.Combine(logPath, "printscan-.log");
                     // With daily rolling, Serilog inserts the date before the extension, e.g.
                     // printscan-20240101.log, and deletes the oldest after 30 files.
-                    var serilogLogger = new Serilog.LoggerConfiguration()
+                    var serilogLogger = new LoggerConfiguration()
                         .MinimumLevel.Information()
                         .WriteTo.File(
                             logFilePath,
                             outputTemplate: "{Timestamp:yyyy-MM-dd HH:mm:ss.fff} [{Level}] {Message}{NewLine}{Exception}",
-                            rollingInterval: Serilog.RollingInterval.Day,
+                            rollingInterval: RollingInterval.Day,
                             retainedFileCountLimit: 30, // 保留最近30天的日志文件
                             fileSizeLimitBytes: 1024 * 1024 * 1024, // 每个日志文件最大1GB
                             rollOnFileSizeLimit: false, // 禁用按大小滚动

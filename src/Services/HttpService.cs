@@ -17,19 +17,19 @@ namespace PrintScan.Client.Services
     {
         private readonly ILogger<HttpService> _logger;
         private readonly HttpClient _httpClient;
-        private readonly Microsoft.Extensions.Configuration.IConfiguration _configuration;
+        private readonly IConfiguration _configuration;
 
         public HttpService(
             ILogger<HttpService> logger,
             HttpClient httpClient,
-            Microsoft.Extensions.Configuration.IConfiguration configuration)
+            IConfiguration configuration)
         {
             _logger = logger;
             _httpClient = httpClient;
             _configuration = configuration;
         }
 
-        public async Task<string> DownloadPdfAsync(string url, System.Threading.CancellationToken cancellationToken = default)
+        public async Task<string> DownloadPdfAsync(string url, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -117,7 +117,7 @@ namespace PrintScan.Client.Services
             }
         }
 
-        public async Task<(long fileId, string fileUrl)> UploadFileAsync(string filePath, string uploadUrl, string authToken, System.Threading.CancellationToken cancellationToken = default)
+        public async Task<(long fileId, string fileUrl)> UploadFileAsync(string filePath, string uploadUrl, string authToken, CancellationToken cancellationToken = default)
         {
             try
             {
@@ -136,14 +136,14 @@ namespace PrintScan.Client.Services
                 {
                     using (var fileContent = new ByteArrayContent(fileBytes))
                     {
-                        fileContent.Headers.ContentType = new System.Net.Http.Headers.MediaTypeHeaderValue("application/octet-stream");
+                        fileContent.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                         form.Add(fileContent, "file", Path.GetFileName(filePath));
 
                         // 创建请求消息
                         using (var request = new HttpRequestMessage(HttpMethod.Post, uploadUrl))
                         {
                             // Use Authorization header
-                            request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", authToken);
+                            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", authToken);
                             // The request takes the form content; the using blocks dispose form,
                             // file content and request together after the response is read.
                             request.Content = form;

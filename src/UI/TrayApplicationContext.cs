@@ -119,7 +119,7 @@ namespace PrintScan.Client.UI
         /// </summary>
         private void ShowStatus()
         {
-            var config = _host.Services.GetService<Microsoft.Extensions.Configuration.IConfiguration>();
+            var config = _host.Services.GetService<IConfiguration>();
             // Falls back to 9527 when configuration has no HttpPort, matching the port shown in
             // the startup balloon.
             var port = config?["HttpPort"] ?? "9527";
@@ -259,7 +259,7 @@ namespace PrintScan.Client.UI
                 {
                     // OK is the only button, so this is true unless the box is dismissed another
                     // way; the prompt informs rather than asks.
-                    dialogResult = System.Windows.Forms.MessageBox.Show(
+                    dialogResult = MessageBox.Show(
                         $"发现新版本 {version}，将立即安装。安装将关闭本程序。",
                         "砚知智能打印扫描客户端",
                         MessageBoxButtons.OK,
@@ -268,7 +268,7 @@ namespace PrintScan.Client.UI
             }
             else
             {
-                dialogResult = System.Windows.Forms.MessageBox.Show(
+                dialogResult = MessageBox.Show(
                     $"发现新版本 {version}，将立即安装。安装将关闭本程序。",
                     "砚知智能打印扫描客户端",
                     MessageBoxButtons.OK,
