@@ -294,8 +294,8 @@ public class HttpServer : IDisposable
             try
             {
                 var jo = Newtonsoft.Json.Linq.JObject.Parse(body);
-                var uploadUrl = (jo["uploadUrl"])?.ToString();
-                var authToken = (jo["authToken"])?.ToString();
+                var uploadUrl = jo["uploadUrl"]?.ToString();
+                var authToken = jo["authToken"]?.ToString();
                 if (!string.IsNullOrWhiteSpace(uploadUrl))
                     scanJob.UploadUrl = uploadUrl;
                 if (!string.IsNullOrWhiteSpace(authToken))

@@ -49,14 +49,11 @@ public class ScanService : IScanService
             scannedFilePath = await _scanDevice.ScanToFileAsync(job, cancellationToken);
             _logger.LogInformation("✓ 扫描完成: {FilePath}", scannedFilePath);
             
-            // Upload uses the scanned file as it is; no image processing step runs in between.
-            string filePathToUpload = scannedFilePath;
-            
             // 2. 上传到服务器（不做任何处理，直接上传扫描结果）
             if (string.IsNullOrWhiteSpace(job.UploadUrl))
             {
                 _logger.LogWarning("未收到上传地址（UploadUrl 为空），请检查前端是否传入 uploadUrl 且客户端已重新编译");
-                _logger.LogInformation("本地文件已保存: {FilePath}", filePathToUpload);
+                _logger.LogInformation("本地文件已保存: {FilePath}", scannedFilePath);
                 return new ScanResult
                 {
                     Success = false,
@@ -74,7 +71,7 @@ public class ScanService : IScanService
             try
             {
                 var (fileId, fileUrl) = await _httpService.UploadFileAsync(
-                    filePathToUpload, 
+                    scannedFilePath, 
                     job.UploadUrl ?? "", 
                     job.AuthToken ?? "", // 传递认证令牌
                     cancellationToken);
@@ -89,7 +86,7 @@ public class ScanService : IScanService
                 return new ScanResult
                 {
                     Success = true,
-                    LocalFilePath = filePathToUpload,
+                    LocalFilePath = scannedFilePath,
                     FileId = fileId,
                     FileUrl = fileUrl,
                     CompletedAt = DateTime.UtcNow

@@ -188,5 +188,5 @@ public class QueueTask
     /// <summary>
     /// 任务失败回调
     /// </summary>
-    public Func<Exception, Task> OnFailedAsync { get; set; } = async (ex) => await Task.CompletedTask;
+    public Func<Exception, Task> OnFailedAsync { get; set; } = _ => Task.CompletedTask;
 }

@@ -487,8 +487,6 @@ public class Naps2ScanDevice : IScanDevice
                 else
                 {
                     // JPG/PNG 格式：每页保存为单独文件
-                    savedPaths = new List<string>(); // 重新初始化列表
-
                     for (int i = 0; i < images.Count; i++)
                     {
                         // 如果是单页，使用原始文件名；多页则加后缀
