@@ -22,7 +22,7 @@ public class HttpApiTests
     {
         using var client = await ClientHost.StartAsync();
         var activated = false;
-        ((ActivateNotifier)client.Host.Services.GetRequiredService<IActivateNotifier>()).SetActivateCallback(() => activated = true);
+        client.Host.Services.GetRequiredService<IActivateNotifier>().SetActivateCallback(() => activated = true);
 
         var answer = await client.GetAsync("/v1/activate");
 
